@@ -1,0 +1,12 @@
+namespace Ixmebex.Communication
+{
+    public enum FPGAUpdateStatus
+    {
+        Idle,
+        XModem,
+        CRC,
+        Erase,
+        Program,
+        Verify
+    }
+}

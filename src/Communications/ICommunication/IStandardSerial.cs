@@ -1,0 +1,7 @@
+namespace Ixmebex.Communication
+{
+    public interface IStandardSerial
+    {
+        void EnableTriggerPortEvents();
+    }
+}

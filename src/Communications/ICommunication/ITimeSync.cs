@@ -1,0 +1,8 @@
+namespace Ixmebex.Communication
+{
+    public interface ITimeSync
+    {
+        int GetSyncOffset();
+        bool SetSyncOffset(int nOffset);
+    }
+}

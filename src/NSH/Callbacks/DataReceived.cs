@@ -1,0 +1,4 @@
+namespace Ixmebex.NSH
+{
+    public delegate void DataReceived(byte[] BytesReceived);
+}

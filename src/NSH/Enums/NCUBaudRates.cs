@@ -1,0 +1,14 @@
+namespace Ixmebex.NSH
+{
+    public enum NCUBaudRates
+    {
+        BaudRate_600 = 600,
+        BaudRate_1200 = 1200,
+        BaudRate_2400 = 2400,
+        BaudRate_4800 = 4800,
+        BaudRate_9600 = 9600,
+        BaudRate_19200 = 19200,
+        BaudRate_38400 = 38400,
+        BaudRate_115200 = 115200,
+    };
+}

@@ -1,0 +1,12 @@
+namespace Ixmebex.Communication
+{
+    /// <summary>
+    /// The UDP Transfer modes
+    /// </summary>
+    public enum UDPTransferMode
+    {
+        Broadcast,
+        Multicast,
+        Unicast,
+    };
+}
