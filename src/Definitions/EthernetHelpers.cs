@@ -18,7 +18,7 @@ namespace Ixmebex.Communication
         /// </summary>
         public static readonly string s__IxmebexIpDomain = "192.168.179.";
 
-        public static readonly string s__sESHIpAddress = s__IxmebexIpDomain + "80";
+        public static readonly string s__sESHIpAddress = Environment.GetEnvironmentVariable("IXMEBEX_ESH_IP_ADDRESS") ?? s__IxmebexIpDomain + "80";
         public static readonly string s__sESHMulticastAddress = "230.229.228.227";
 
         public static readonly string s__sDiscoveryMulticastAddress = "230.229.228.227";

@@ -853,7 +853,7 @@ namespace Ixmebex.NSH
                 eFieldsChanged = eFieldsChanged | NavControllerPropertyField.Tcvr5;
                 if (oldTcvr5PSUStatus != m_Tcvr5PSUStatus)
                 {
-                    PublishEvent(DeviceEvents.eTransceiverPowerFailureSlot4, m_Tcvr5PSUStatus == PSUStatus.Failed);
+                    PublishEvent(DeviceEvents.eTransceiverPowerFailureSlot5, m_Tcvr5PSUStatus == PSUStatus.Failed);
                 }
             }
 
@@ -1010,6 +1010,7 @@ namespace Ixmebex.NSH
 
                     XModemTransmitData data = new XModemTransmitData(firmware, PacketSentEvent);
                     ThreadPool.QueueUserWorkItem(XModemTransmitThread, data);
+                    bExecSuccessfully = true;
                 }
             }
             catch (Exception ex)
@@ -1042,6 +1043,7 @@ namespace Ixmebex.NSH
 
                     XModemTransmitData data = new XModemTransmitData(fpga_image, FPGAXModemPacketReceivedEvent);
                     ThreadPool.QueueUserWorkItem(FPGAXModemTransmitThread, data);
+                    bExecSuccessfully = true;
                 }
             }
             catch (Exception ex)
@@ -1251,7 +1253,7 @@ namespace Ixmebex.NSH
 
             if (CanSendCommands)
             {
-                bStatus = Transmit(string.Format("net ip = {0}", sIPAddress));
+                bStatus = Transmit(string.Format("net ip = {0}\r", sIPAddress));
                 bStatus = RequestNetworkSettings();
             }
             return bStatus;
@@ -1263,7 +1265,7 @@ namespace Ixmebex.NSH
 
             if (CanSendCommands)
             {
-                bStatus = Transmit(string.Format("net netmask = {0}", sNetMask));
+                bStatus = Transmit(string.Format("net netmask = {0}\r", sNetMask));
                 bStatus = RequestNetworkSettings();
             }
             return bStatus;
@@ -1276,7 +1278,7 @@ namespace Ixmebex.NSH
 
             if (CanSendCommands)
             {
-                bStatus = Transmit(string.Format("time {0}", sTime));
+                bStatus = Transmit(string.Format("time {0}\r", sTime));
                 Thread.Sleep(500); // Give the NCU time to process the command
                 bStatus = RequestTime();
             }

@@ -6,13 +6,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Ixmebex.Helpers;
-using Ixmebex.Communication.Configuration;
 using Ixmebex.Generic.DataTypes.Primitives;
 
 namespace Ixmebex.Communication
 {
-    using ns = Ixmebex.Communication;
-
     /// <summary>
     /// A class to manage the creation and storage of commsdevices
     /// </summary>
@@ -59,7 +56,7 @@ namespace Ixmebex.Communication
             {
                 m_DeviceAlarmDelegate.Fire(this, new DeviceAlarmEventArgs(m_CommsFactoryDeviceUID,
                                                                DeviceAlarms.AmbiguousNetworkConfigurationDetected,
-                                                               DeviceAlarmState.Active, new List<string>() { sMessage }));
+                                                               DeviceAlarmState.Raise, new List<string>() { sMessage }));
             }
             else
             {

@@ -1,7 +1,31 @@
 namespace Ixmebex.Communication
 {
+    /// <summary>
+    /// Enumaration of alarm types and corresponding ID. Note that some of the alarms
+    /// are device specific and will be ignored by other devices.
+    /// </summary>
     public enum DeviceAlarms
     {
+        //All Devices            
+        RS232Alarm = 1,
+        RS485Alarm = 2,
+        RS485TransponderAlarm = 3,
+        EthernetAlarm = 4,
+        ForceOutputMode = 5,
+
+        //Vessel Braodband transponders
+        CoreResetAlarm = 11,
+        FourVoltRailAlarm = 12,
+        PRBSGenerationAlarm = 13,
+        PRBSGenerationRateAlarm = 14,
+        PRBSStatusAlarm = 15,
+        NTPStatusAlarm= 16,
+        D1ConnectionFailed = 17,
+        InternalParamsIncomplete = 18,
+        TemperatureServiceAlarm = 19,
+        BoardTemperatureReadout = 20,
+        FPGATemperatureReadout = 21,
+
         NoDataBeingReceived = 2100,
         ConnectionToNCUFailed = 2101,
         HDOPVeryBadQualityPositioning = 2102,

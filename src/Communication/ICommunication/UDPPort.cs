@@ -473,6 +473,16 @@ namespace Ixmebex.Communication
                 }
 
                 m_UDPReceiveObj.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
+
+                if (m_DeviceDiscoveredEvent != null)
+                {
+                    DiscoveredDeviceDetails discoveredDevice = new DiscoveredDeviceDetails();
+                    discoveredDevice.DecodeFromBytes(bytesIn, 0);
+                    if (discoveredDevice.IsMessageValid)
+                    {
+                        m_DeviceDiscoveredEvent(this, discoveredDevice);
+                    }
+                }
             }
             catch (Exception e)
             {

@@ -379,7 +379,7 @@ namespace Ixmebex.Communication
         /// <param name="handler">The delegate that will be called when the specified property changes value</param>
         /// <param name="nMaxNotifyRateMs">The minimum amount of time in mili seconds between notifications</param>
         /// <returns></returns>
-        bool SubscribeTo_NavControllerPropertyChanged(BaseSuperDelegate handler, Int64 nMaxNotifyRateMs);
+        bool SubscribeTo_NavControllerPropertyChanged(BaseSuperDelegate handler, Int64 nMaxNotifyRateMs = 0);
 
         /// <summary>
         /// Un Subscribe from changes in the specifed property
@@ -393,7 +393,7 @@ namespace Ixmebex.Communication
         /// <param name="handler">The delegaet that will be called when an INS device alarm is recived</param>
         /// <param name="nMaxNotifyRate">The minimum time in milliseconds between notifications</param>
         /// <returns></returns>
-        bool SubscribeTo_DeviceAlarms(BaseSuperDelegate handler, Int64 nMaxNotifyRate);
+        bool SubscribeTo_DeviceAlarms(BaseSuperDelegate handler, Int64 nMaxNotifyRate = 0);
 
         /// <summary>
         /// Un Subscribe from INS device alrms
@@ -407,7 +407,7 @@ namespace Ixmebex.Communication
         /// <param name="handler">The delegate that will be called when a INS event is recived</param>
         /// <param name="nMaxNotifyRate">The minimum time in milliseconds between notifications</param>
         /// <returns></returns>
-        bool SubscribeTo_DeviceEvents(BaseSuperDelegate handler, Int64 nMaxNotifyRate);
+        bool SubscribeTo_DeviceEvents(BaseSuperDelegate handler, Int64 nMaxNotifyRate = 0);
 
         /// <summary>
         /// Un Subscribe from INS device events
@@ -421,7 +421,7 @@ namespace Ixmebex.Communication
         /// <param name="handler">The delegate that will be called when a device connection event is recived</param>
         /// <param name="nMaxNotifyRate">The minimum time in milliseconds between notifications</param>
         /// <returns></returns>
-        bool SubscribeTo_NavControllerConnected(BaseSuperDelegate handler, Int64 nMaxNotifyRate);
+        bool SubscribeTo_NavControllerConnected(BaseSuperDelegate handler, Int64 nMaxNotifyRate = 0);
 
         /// <summary>
         /// Un Subscribe from device connection events
