@@ -75,17 +75,21 @@ namespace Ixmebex.Helpers
         {
             bool bCrc = false;
             int nResult = s__nNoSync;
-            for (int nTry = 0; nTry < n && nResult == s__nNoSync; nTry++)
+            for (int nTry = 0; nTry < n && nResult == s__nNoSync; )
             {
-                int c = ReadByte(s__nWaitMs);
+                int c = ReadReply(s__nWaitMs);
                 if (c == CRC || c == NAK)
                 {
                     bCrc = (c == CRC);
                     nResult = 0;
                 }
-                else if (c == CAN && ReadByte(s__nWaitMs) == CAN)
+                else if (c == CAN)
                 {
                     nResult = s__nCancelledByReceiver;
+                }
+                else if (c < 0)
+                {
+                    nTry++;
                 }
             }
 
@@ -109,7 +113,7 @@ namespace Ixmebex.Helpers
                 for (int nTry = 0; nTry < n && nResult != srcsz; nTry++)
                 {
                     m_Transmit(new byte[] { EOT }, 1);
-                    if (ReadByte(s__nWaitMs) == ACK)
+                    if (ReadReply(s__nWaitMs) == ACK)
                     {
                         nResult = srcsz;
                     }
@@ -165,12 +169,16 @@ namespace Ixmebex.Helpers
             for (int nTry = 0; nTry < n; nTry++)
             {
                 m_Transmit(block, block.Length);
-                int c = ReadByte(s__nWaitMs);
+                int c = ReadReply(s__nWaitMs);
+                while (c >= 0 && c != ACK && c != NAK && c != CAN)
+                {
+                    c = ReadReply(s__nWaitMs);
+                }
                 if (c == ACK)
                 {
                     return nDataLength;
                 }
-                if (c == CAN && ReadByte(s__nWaitMs) == CAN)
+                if (c == CAN)
                 {
                     return s__nCancelledByReceiver;
                 }
@@ -178,10 +186,22 @@ namespace Ixmebex.Helpers
             return s__nTooManyRetries;
         }
 
-        private int ReadByte(int nTimeoutMs)
+        /// <summary>
+        /// Reads the receiver's next byte; CAN counts only when a second CAN follows it.
+        /// </summary>
+        /// <returns>The byte, or -1 after the time-out</returns>
+        private int ReadReply(int nTimeoutMs)
         {
             byte b;
-            return m_ReceivedBytes.TryTake(out b, nTimeoutMs) ? b : -1;
+            if (!m_ReceivedBytes.TryTake(out b, nTimeoutMs))
+            {
+                return -1;
+            }
+            if (b == CAN && !(m_ReceivedBytes.TryTake(out b, nTimeoutMs) && b == CAN))
+            {
+                return 0;
+            }
+            return b;
         }
 
         private void RaisePacketSent(double dPercentageComplete, int nError)

@@ -153,7 +153,7 @@ namespace Ixmebex.Communication
                 if (m_UDPTransmitObj != null && MacAddress != 0L)
                 {
                     bool isContinuous = (nBreakLengthMs == -1);
-                    byte[] wolPacket = EthernetHelpers.GetWakeOnLanPacket(MacAddress.ToString("X2"), isContinuous);
+                    byte[] wolPacket = EthernetHelpers.GetWakeOnLanPacket(MacAddress.ToString("X12"), isContinuous);
                     bResult = TransmitOnAllNetworkInterface(wolPacket);
                 }
             }

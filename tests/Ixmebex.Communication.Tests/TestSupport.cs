@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Ixmebex.Communication;
+using Ixmebex.Generic.DataTypes.Primitives;
+using Ixmebex.Helpers;
+using Ixmebex.Time;
+using Ixmebex.UID;
+using NshDevice;
+using Xunit;
+
+// The NSH port's slot power and the stand-in ports are shared: run one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixmebex.Communication.Tests
+{
+    internal static class TestSetup
+    {
+        /// <summary>
+        /// Points the ESH address at this machine before the library reads it.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void PointEshAtThisMachine()
+        {
+            Environment.SetEnvironmentVariable("IXMEBEX_ESH_IP_ADDRESS", "127.0.0.1");
+        }
+
+        private static int s__nNextBasePort = 4000;
+
+        /// <summary>
+        /// A free base port for a device stand-in (the management port must stay under 10000)
+        /// </summary>
+        public static int NextBasePort()
+        {
+            return Interlocked.Add(ref s__nNextBasePort, 100);
+        }
+
+        public static void WaitFor(Func<bool> condition, int nTimeoutMs = 10000, string sWhat = "condition")
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(sw.ElapsedMilliseconds < nTimeoutMs, "Timed out waiting for " + sWhat);
+                Thread.Sleep(20);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The caller's time provider
+    /// </summary>
+    public class TestTimeProvider : ITimeProvider
+    {
+        public readonly ConcurrentDictionary<long, Action> Registered = new ConcurrentDictionary<long, Action>();
+        public readonly ConcurrentQueue<long> Deregistered = new ConcurrentQueue<long>();
+        public readonly ConcurrentQueue<Tuple<long, InstrumentTime, CommonTime>> Offsets = new ConcurrentQueue<Tuple<long, InstrumentTime, CommonTime>>();
+        public DateTime? CommonTimeNow;
+        public int NSHTimeSetCount;
+        public bool TimeStable = true;
+
+        public void RegisterTimeOriginator(long nUID, Action requestTimeOffset) { Registered[nUID] = requestTimeOffset; }
+        public void DeregisterTimeOriginator(long nUID) { Deregistered.Enqueue(nUID); }
+        public void NewTimeOffsetHandler(long nUID, InstrumentTime nshTime, CommonTime ptpTime) { Offsets.Enqueue(Tuple.Create(nUID, nshTime, ptpTime)); }
+        public CommonTime GetApproximateCommonTime() { return new CommonTime((CommonTimeNow ?? DateTime.UtcNow).Ticks); }
+        public void NSHTimeSetFromPC() { Interlocked.Increment(ref NSHTimeSetCount); }
+        public bool IsTimeStable() { return TimeStable; }
+    }
+
+    /// <summary>
+    /// Collects what a SuperDelegate hands a subscriber
+    /// </summary>
+    public class Collector
+    {
+        public readonly ConcurrentQueue<IList<EventArgs>> Calls = new ConcurrentQueue<IList<EventArgs>>();
+
+        public void Handler(object sender, IList<EventArgs> eaList) { Calls.Enqueue(eaList); }
+
+        public List<T> All<T>() where T : EventArgs { return Calls.SelectMany(c => c).OfType<T>().ToList(); }
+    }
+
+    /// <summary>
+    /// Collects the data packets a device receives
+    /// </summary>
+    public class Received
+    {
+        public readonly ConcurrentQueue<DataByte> Bytes = new ConcurrentQueue<DataByte>();
+
+        public void Handler(object sender, EventArgs e) { foreach (DataByte b in ((ReceivedDataEventArgs)e).DataPkt.RawData) Bytes.Enqueue(b); }
+
+        public string Text { get { return new string(Bytes.Select(b => (char)b.Data).ToArray()); } }
+    }
+
+    /// <summary>
+    /// An NSH stand-in, and a factory with a navigation controller connected to it the way a caller connects one
+    /// </summary>
+    public sealed class NshSession : IDisposable
+    {
+        public readonly NshDeviceServer Device;
+        public readonly TestTimeProvider TimeProvider = new TestTimeProvider();
+        public readonly CommunicationFactory Factory;
+        public readonly NavControllerDeviceUID UID = new NavControllerDeviceUID();
+        public readonly INavigationController Controller;
+        public readonly Collector Alarms = new Collector(), Events = new Collector(), Properties = new Collector(),
+                                  Connected = new Collector(), States = new Collector();
+        public readonly int BasePort = TestSetup.NextBasePort();
+
+        public NshSession(bool bEsh = false, string sFirmware = null, bool bConnect = true)
+        {
+            Device = new NshDeviceServer(IPAddress.Loopback, BasePort, bEsh);
+            Device.Firmware = sFirmware ?? Device.Firmware;
+            Device.Start();
+            Factory = new CommunicationFactory(TimeProvider);
+            Factory.SubscribeTo_DeviceAlarms(Alarms.Handler, 0);
+            Factory.SubscribeTo_DeviceEvents(Events.Handler, 0);
+            Factory.SubscribeTo_NavControllerPropertyChanged(Properties.Handler, 0);
+            Factory.SubscribeTo_NavControllerConnected(Connected.Handler, 0);
+            Factory.AddController(bEsh ? ControllerType.EthernetSerialHub : ControllerType.NavigationController, UID);
+            Controller = Factory.GetFirstNavigationController();
+            Controller.SubscribeTo_CommunicationState(States.Handler, 0);
+            if (bConnect)
+            {
+                Controller.Connect(IPAddress.Loopback, BasePort);
+                TestSetup.WaitFor(() => Controller.GetAvailablePorts().Count > 0, 10000, "the port list");
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (INavigationController controller in Factory.GetAllNavigationControllers())
+            {
+                controller.UnInitialise();
+                controller.Disconnect();
+            }
+            Device.Dispose();
+        }
+    }
+}
