@@ -22,12 +22,14 @@ namespace Ixmebex.Communication.Tests
     internal static class TestSetup
     {
         /// <summary>
-        /// Points the ESH address at this machine before the library reads it.
+        /// Points the ESH address at this machine before the library reads it. The library's timers sleep on
+        /// thread pool threads while its connections wait 500 ms for their pool callbacks: give the pool room.
         /// </summary>
         [ModuleInitializer]
-        internal static void PointEshAtThisMachine()
+        internal static void Initialise()
         {
             Environment.SetEnvironmentVariable("IXMEBEX_ESH_IP_ADDRESS", "127.0.0.1");
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         private static int s__nNextBasePort = 4000;
