@@ -142,3 +142,47 @@ namespace Ixmebex.Communication.Tests
         }
     }
 }
+
+namespace Ixmebex.Communication.Tests
+{
+    /// <summary>
+    /// Builds discovery identify messages as a device sends them (big-endian fields)
+    /// </summary>
+    public static class IdentifyMessage
+    {
+        public static byte[] Build(int nType = 0, string sVersion = "1.0", string sMaker = "Ixmebex", int nDeviceType = 0x1F94,
+                                   long nUniqueID = 0x0102030405060708, string sName = "Lodestar 12", ushort nTcpPort = 4001)
+        {
+            System.Collections.Generic.List<byte> message = new System.Collections.Generic.List<byte>();
+            message.AddRange(BigEndian(nType));
+            message.AddRange(Padded(sVersion, 4));
+            message.AddRange(Padded(sMaker, 16));
+            message.AddRange(BigEndian(nDeviceType));
+            message.AddRange(BigEndian(3110));
+            message.AddRange(BigEndian(2));
+            byte[] uniqueID = BitConverter.GetBytes(nUniqueID);
+            Array.Reverse(uniqueID);
+            message.AddRange(uniqueID);
+            message.AddRange(BigEndian(77));
+            message.AddRange(Padded(sName, 32));
+            message.AddRange(new byte[] { 255, 255, 255, 0 });
+            message.AddRange(new byte[] { 127, 0, 0, 9 });
+            message.AddRange(new byte[12]);
+            message.Add((byte)(nTcpPort >> 8));
+            message.Add((byte)nTcpPort);
+            return message.ToArray();
+        }
+
+        private static byte[] BigEndian(int n)
+        {
+            return new[] { (byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n };
+        }
+
+        private static byte[] Padded(string s, int nLength)
+        {
+            byte[] bytes = new byte[nLength];
+            System.Text.Encoding.ASCII.GetBytes(s).CopyTo(bytes, 0);
+            return bytes;
+        }
+    }
+}
