@@ -31,8 +31,6 @@ namespace Ixmebex.Helpers
             }
         }
 
-        public long Ticks { get { return m_nTicks; } }
-
         public static implicit operator InstrumentTime(PCInstrumentTime t)
         {
             return t == MinValue ? InstrumentTime.MinValue : new InstrumentTime(t.m_nTicks, s__nPCOriginator);

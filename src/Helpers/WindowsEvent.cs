@@ -25,7 +25,7 @@ namespace Ixmebex.Helpers
 
         public static void Log(string sMessage, EventLogEntryType eType)
         {
-            Console.Error.WriteLine("{0}: {1}", eType, sMessage);
+            Console.Error.WriteLine("{0}: {1}", eType, sMessage.Replace(Environment.NewLine, " ").Replace('\n', ' '));
         }
     }
 }

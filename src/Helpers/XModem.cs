@@ -14,7 +14,8 @@ namespace Ixmebex.Helpers
         public double PercentageComplete;
 
         /// <summary>
-        /// 0, or the failure's code (see XModem.XmodemTransmit)
+        /// 0, or the failure's code: -1 cancelled by the receiver, -2 no start from the receiver,
+        /// -4 a block not acknowledged after the retries, -5 the end not acknowledged
         /// </summary>
         public int Error;
 
@@ -31,10 +32,10 @@ namespace Ixmebex.Helpers
     /// </summary>
     public class XModem
     {
-        public const int s__nCancelledByReceiver = -1;
-        public const int s__nNoSync = -2;
-        public const int s__nTooManyRetries = -4;
-        public const int s__nEndNotAcknowledged = -5;
+        private const int s__nCancelledByReceiver = -1;
+        private const int s__nNoSync = -2;
+        private const int s__nTooManyRetries = -4;
+        private const int s__nEndNotAcknowledged = -5;
 
         private const byte SOH = 0x01;
         private const byte STX = 0x02;

@@ -42,11 +42,6 @@ namespace Ixmebex.UID
             return !(a == b);
         }
 
-        public override string ToString()
-        {
-            return m_nValue.ToString();
-        }
-
         /// <summary>
         /// Writes the UID as a child element of parent, holding its class and value.
         /// </summary>

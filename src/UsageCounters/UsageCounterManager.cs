@@ -22,12 +22,10 @@ namespace Ixmebex.UsageCounters
         {
             Name = sName;
             Value = sValue;
-            ValueType = eType;
         }
 
         public string Name { get; private set; }
         public string Value { get; private set; }
-        public Type ValueType { get; private set; }
     }
 
     /// <summary>

@@ -130,6 +130,7 @@ namespace Ixmebex.Communication.Tests
                 Assert.True(ctrl.IsConnected());
                 Assert.Equal(2, nsh.Device.ManagementConnections);
                 Assert.Equal(nsh.BasePort, ctrl.GetMgmtPort());
+                Assert.Equal("127.0.0.1", ctrl.GetIPAddress());
 
                 ((XmlElement)saved.FirstChild).SetAttribute("Name", "Hub B");
                 XmlElement other = (XmlElement)saved.FirstChild.CloneNode(true);

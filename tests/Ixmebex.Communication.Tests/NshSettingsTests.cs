@@ -76,7 +76,7 @@ namespace Ixmebex.Communication.Tests
                 Assert.Equal(nUID, offset.Item1);
                 Assert.Equal(nUID, offset.Item2.Originator);
                 Assert.InRange(offset.Item2.Ticks - nDeviceTicks, 0, TimeSpan.TicksPerSecond);
-                Assert.InRange(new DateTime(offset.Item3.Ticks) - DateTime.UtcNow, TimeSpan.FromSeconds(-2), TimeSpan.FromSeconds(1));
+                Assert.InRange(DateTime.Parse(offset.Item3.ToString("O"), null, System.Globalization.DateTimeStyles.RoundtripKind) - DateTime.UtcNow, TimeSpan.FromSeconds(-2), TimeSpan.FromSeconds(1));
 
                 Assert.True(nsh.Factory.RemoveController(nsh.UID));
                 Assert.Contains(nUID, nsh.TimeProvider.Deregistered);

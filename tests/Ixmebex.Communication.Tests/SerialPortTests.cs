@@ -55,7 +55,7 @@ namespace Ixmebex.Communication.Tests
                         long nTicksPerByte = (long)(11 * 1e7 / 9600);
                         Assert.All(ticks.Zip(ticks.Skip(1), (a, b) => b - a), d => Assert.True(d >= nTicksPerByte));
                         Assert.Contains(nTicksPerByte, ticks.Zip(ticks.Skip(1), (a, b) => b - a));
-                        Assert.True(ticks[0] >= before.Ticks - 10 * nTicksPerByte);
+                        Assert.True(ticks[0] >= ((InstrumentTime)before).Ticks - 10 * nTicksPerByte);
                         Assert.All(received.Bytes, b => Assert.Equal(1, b.TimeStamp.Originator));
 
                         Assert.True(port.Transmit(Encoding.ASCII.GetBytes("out")));

@@ -16,8 +16,6 @@ namespace Ixmebex.Generic.DataTypes.Primitives
             m_nTicks = nTicks;
         }
 
-        public long Ticks { get { return m_nTicks; } }
-
         public string ToString(string sFormat)
         {
             return new DateTime(m_nTicks, DateTimeKind.Utc).ToString(sFormat, CultureInfo.InvariantCulture);
