@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.IO.Ports;
 using System.Text;
 using Ixmebex.Communication;
 using Ixmebex.Helpers;

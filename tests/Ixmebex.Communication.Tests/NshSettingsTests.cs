@@ -52,7 +52,6 @@ namespace Ixmebex.Communication.Tests
                 Assert.True(ctrl.RequestFPGAInfo());
                 TestSetup.WaitFor(() => nsh.Device.Commands.Contains("fpga"), 5000, "the FPGA request");
 
-                nsh.Device.ManagementConnections = 0;
                 Assert.True(ctrl.RequestReBoot());
                 TestSetup.WaitFor(() => !ctrl.IsConnected(), 5000, "the reboot");
             }

@@ -65,7 +65,6 @@ namespace Ixmebex.Communication.Tests
             {
                 Collector batched = new Collector();
                 nsh.Controller.SubscribeTo_NavControllerPropertyChanged(batched.Handler, 1000);
-                DateTime start = DateTime.UtcNow;
                 for (int i = 0; i < 5; i++)
                 {
                     nsh.Controller.SetSyncOffset(i);

@@ -53,8 +53,9 @@ namespace Ixmebex.Communication.Tests
                         TestSetup.WaitFor(() => received.Text == "0123456789", 5000, "the received bytes");
                         long[] ticks = received.Bytes.Select(b => b.TimeStamp.Ticks).ToArray();
                         long nTicksPerByte = (long)(11 * 1e7 / 9600);
-                        Assert.All(ticks.Zip(ticks.Skip(1), (a, b) => b - a), d => Assert.True(d >= nTicksPerByte));
-                        Assert.Contains(nTicksPerByte, ticks.Zip(ticks.Skip(1), (a, b) => b - a));
+                        long[] spacings = ticks.Zip(ticks.Skip(1), (a, b) => b - a).ToArray();
+                        Assert.All(spacings, d => Assert.True(d >= nTicksPerByte));
+                        Assert.Contains(nTicksPerByte, spacings);
                         Assert.True(ticks[0] >= ((InstrumentTime)before).Ticks - 10 * nTicksPerByte);
                         Assert.All(received.Bytes, b => Assert.Equal(1, b.TimeStamp.Originator));
 
