@@ -25,7 +25,10 @@ namespace Ixmebex.Helpers
         {
             lock (m_Subscriptions)
             {
-                m_Subscriptions.Add(new Subscription(handler, nMaxNotifyRateMs));
+                if (!m_Subscriptions.Exists(s => s.Handler == handler))
+                {
+                    m_Subscriptions.Add(new Subscription(handler, nMaxNotifyRateMs));
+                }
             }
         }
 

@@ -773,7 +773,6 @@ namespace Ixmebex.NSH
                     m_5vPSUStatus = PSUStatus.Ok;
                     eFieldsChanged = eFieldsChanged | NavControllerPropertyField.FiveVolts;
                 }
-                eFieldsChanged = eFieldsChanged | NavControllerPropertyField.FiveVolts;
             }
 
             if (Regex.IsMatch(sReply, m_s3v3PSUStatusRegEx))
@@ -1848,6 +1847,7 @@ namespace Ixmebex.NSH
                 Connect(m_IPAddress, m_ManagementPort);
             }
 
+            bSuccess = true;
             return bSuccess;
         }
 

@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using Ixmebex.Communication;
 using Ixmebex.Time;
@@ -96,6 +97,10 @@ namespace Ixmebex.Communication.Tests
                 Assert.False(factory.RemoveController(serialUID));
                 Assert.True(factory.RemoveController(nsh.UID));
                 Assert.Null(factory.GetFirstNavigationController());
+                int nConnections = nsh.Device.ManagementConnections, nOffsets = nsh.TimeProvider.Offsets.Count;
+                Thread.Sleep(8000);
+                Assert.Equal(nConnections, nsh.Device.ManagementConnections);
+                Assert.Equal(nOffsets, nsh.TimeProvider.Offsets.Count);
             }
         }
 
@@ -120,7 +125,9 @@ namespace Ixmebex.Communication.Tests
 
                 TestTimeProvider timeProvider = new TestTimeProvider();
                 CommunicationFactory loaded = new CommunicationFactory(timeProvider);
-                loaded.Load(saved);
+                Collector connected = new Collector();
+                loaded.SubscribeTo_NavControllerConnected(connected.Handler, 0);
+                Assert.True(loaded.Load(saved));
                 INavigationController ctrl = loaded.GetFirstNavigationController();
                 Assert.Equal(nsh.UID, ctrl.UID);
                 Assert.NotSame(nsh.UID, ctrl.UID);
@@ -131,6 +138,9 @@ namespace Ixmebex.Communication.Tests
                 Assert.Equal(2, nsh.Device.ManagementConnections);
                 Assert.Equal(nsh.BasePort, ctrl.GetMgmtPort());
                 Assert.Equal("127.0.0.1", ctrl.GetIPAddress());
+                TestSetup.WaitFor(() => connected.Calls.Count > 0, 5000, "the connected event");
+                Thread.Sleep(200);
+                Assert.Single(connected.Calls);
 
                 ((XmlElement)saved.FirstChild).SetAttribute("Name", "Hub B");
                 XmlElement other = (XmlElement)saved.FirstChild.CloneNode(true);

@@ -66,6 +66,9 @@ namespace Ixmebex.Communication.Tests
             Assert.True(port.Transmit(Encoding.ASCII.GetBytes("again")));
             Assert.Equal("again", Read(peer2.GetStream(), 5));
 
+            Assert.Same(port, factory.GetDeviceAddRef(sName));
+            Assert.False(factory.ReleaseDevice(sName));
+            Assert.Equal(ConnectionStatus.Connected, port.Connected);
             Assert.True(factory.ReleaseDevice(sName));
             Assert.Equal(0, peer2.GetStream().Read(new byte[1], 0, 1));
             listener.Stop();
@@ -119,6 +122,9 @@ namespace Ixmebex.Communication.Tests
 
                 Assert.True(factory.ReleaseDevice(sSettings));
                 Assert.Equal(ConnectionStatus.NotConnected, port.Connected);
+                string sPowered = sSettings + ";NSH\\2B";
+                Assert.Equal(sPowered, factory.GetDeviceAddRef(sPowered).GetName());
+                Assert.True(factory.ReleaseDevice(sPowered));
             }
         }
 

@@ -55,6 +55,8 @@ namespace Ixmebex.Communication.Tests
                     .Aggregate(NavControllerPropertyField.None, (f, p) => f | p.ModifiedField);
                 Assert.Equal(NavControllerPropertyField.All, fields & NavControllerPropertyField.All);
                 Assert.All(nsh.Properties.All<NavControllerPropertyUpdateEventArgs>(), p => Assert.Equal(nsh.UID, p.UpdatedDeviceUID));
+                TestSetup.WaitFor(() => nsh.Device.Commands.Count(c => c == "PSUStatus diag") >= 3, 10000, "three supply polls");
+                Assert.DoesNotContain(nsh.Properties.All<NavControllerPropertyUpdateEventArgs>(), p => p.ModifiedField == NavControllerPropertyField.FiveVolts);
             }
         }
 

@@ -121,7 +121,7 @@ namespace Ixmebex.Communication.Tests
             Factory.SubscribeTo_DeviceEvents(Events.Handler, 0);
             Factory.SubscribeTo_NavControllerPropertyChanged(Properties.Handler, 0);
             Factory.SubscribeTo_NavControllerConnected(Connected.Handler, 0);
-            Factory.AddController(bEsh ? ControllerType.EthernetSerialHub : ControllerType.NavigationController, UID);
+            Assert.True(Factory.AddController(bEsh ? ControllerType.EthernetSerialHub : ControllerType.NavigationController, UID));
             Controller = Factory.GetFirstNavigationController();
             Controller.SubscribeTo_CommunicationState(States.Handler, 0);
             if (bConnect)

@@ -456,6 +456,7 @@ namespace Ixmebex.Communication
                                 iNavigationController.SubscribeTo_DeviceEvents(new BaseSuperDelegate(NavControllerEventUpdateHandler));
                                 iNavigationController.SubscribeTo_NavControllerPropertyChanged(new BaseSuperDelegate(NavControllerPropertyUpdateHandler));
                                 m_CommunicationControllers.Add(ControllerID, iNavigationController);
+                                bAdded = true;
                             }
                         }
                         break;
@@ -469,6 +470,7 @@ namespace Ixmebex.Communication
                                 iNavigationController.SubscribeTo_DeviceEvents(new BaseSuperDelegate(NavControllerEventUpdateHandler));
                                 iNavigationController.SubscribeTo_NavControllerPropertyChanged(new BaseSuperDelegate(NavControllerPropertyUpdateHandler));
                                 m_CommunicationControllers.Add(ControllerID, iNavigationController);
+                                bAdded = true;
                             }
                         }
                         break;
@@ -522,6 +524,7 @@ namespace Ixmebex.Communication
                         iNavigationController.UnSubscribeTo_DeviceAlarms(new BaseSuperDelegate(NavControllerAlarmUpdateHandler));
                         iNavigationController.UnSubscribeTo_DeviceEvents(new BaseSuperDelegate(NavControllerEventUpdateHandler));
                         iNavigationController.UnSubscribeTo_NavControllerConnected(new BaseSuperDelegate(NavControllerConnectedHandler));
+                        iNavigationController.UnInitialise();
                         iNavigationController.Disconnect();
                         if (m_CommunicationControllers.Remove(ControllerID))
                         {
@@ -752,7 +755,7 @@ namespace Ixmebex.Communication
                             iNavigationController.SubscribeTo_DeviceEvents(new BaseSuperDelegate(NavControllerEventUpdateHandler));
                             iNavigationController.SubscribeTo_NavControllerPropertyChanged(new BaseSuperDelegate(NavControllerPropertyUpdateHandler));
                             iNavigationController.SubscribeTo_NavControllerConnected(new BaseSuperDelegate(NavControllerConnectedHandler));
-                            iNavigationController.Load(node);
+                            bReturn = iNavigationController.Load(node);
 
                             m_CommunicationControllers.Add((DeviceUID)iNavigationController.UID, iNavigationController);
                         }

@@ -46,6 +46,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     private ReceiveData m_ReceiveDataEvent; // Ones left for byte at a time compatibility
 
     private int m_CConnectionCount; // Ones left for byte at a time compatibility
+    private int m_nReferenceCount;
     private bool m_bHighPriority;
     private ConnectionStatus m_Connected;
     private Ixmebex.Communication.Connected m_ConnectedEvent;
@@ -609,10 +610,11 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     {
         get
         {
-            return int.MinValue;
+            return m_nReferenceCount;
         }
         set
         {
+            m_nReferenceCount = value;
         }
     }
     public int BaudRate

@@ -58,6 +58,7 @@ namespace Ixmebex.Communication
                        UDPTransferMode eUDPReceiveMode, string sSourceIPAdress, int nRxPort, ITimeProvider itp, string sPowerPort = "")
         {
             m_iTimeProvider = itp;
+            m_sNSHPowerPort = sPowerPort ?? string.Empty;
 
             m_eUDPTransmitMode = eUDPTransmitMode;
             m_eUDPReceiveMode = eUDPReceiveMode;
