@@ -36,8 +36,7 @@ namespace Ixmebex.Communication.Tests
 
                 int nTimeSet = nsh.TimeProvider.NSHTimeSetCount;
                 Assert.True(ctrl.SetDateTime(new CommonTime(new DateTime(2030, 5, 6, 7, 8, 9).Ticks)));
-                TestSetup.WaitFor(() => ctrl.GetDate() == new DateTime(2030, 5, 6), 5000, "the date");
-                Assert.InRange(ctrl.GetDateTime(), new DateTime(2030, 5, 6, 7, 8, 9), new DateTime(2030, 5, 6, 7, 8, 20));
+                TestSetup.WaitFor(() => ctrl.GetDateTime() >= new DateTime(2030, 5, 6, 7, 8, 9) && ctrl.GetDateTime() <= new DateTime(2030, 5, 6, 7, 8, 20), 5000, "the date and time");
                 Assert.Equal(nTimeSet + 1, nsh.TimeProvider.NSHTimeSetCount);
 
                 nsh.TimeProvider.CommonTimeNow = new DateTime(2031, 1, 2, 3, 4, 5);
