@@ -282,6 +282,7 @@ namespace Ixmebex.Communication
                 m_ScheduledCommsEvent.WaitOne(10000);
 
             bool bSent = false;
+            m_bExceptionThrown = false;
             try
             {
                 if (m_Serialport.IsOpen)
@@ -347,7 +348,7 @@ namespace Ixmebex.Communication
                         }
                     }
 
-                    Transmit(DataToWrite); //Transmit immediatly if the transmition time is not set.
+                    return Transmit(DataToWrite); //Transmit immediatly if the transmition time is not set.
                 }
                 
                 retVal = true;
@@ -362,6 +363,7 @@ namespace Ixmebex.Communication
             if (m_Serialport != null)
             {
                 m_DataReceivedEvent -= RXDataHandler;
+                bSuccess = true;
             }
             return bSuccess;
         }
@@ -372,6 +374,7 @@ namespace Ixmebex.Communication
             if (m_Serialport != null)
             {
                 m_DataReceivedEvent += RXDataHandler;
+                bSuccess = true;
             }
 
             return bSuccess;

@@ -45,7 +45,7 @@ namespace Ixmebex.Communication
         /// <summary>
         /// Options for the UDP address parser
         /// </summary>
-        private static RegexOptions s__RegexOptions = RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnorePatternWhitespace | RegexOptions.Multiline;
+        private const RegexOptions s__RegexOptions = RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnorePatternWhitespace | RegexOptions.Multiline;
         #endregion Member Data
 
         #region Static Methods

@@ -128,7 +128,14 @@ namespace Ixmebex.Helpers
                         return;
                     }
                 }
-                Handler(sender, batch);
+                try
+                {
+                    Handler(sender, batch);
+                }
+                catch (Exception ex)
+                {
+                    WindowsEvent.Log(ex);
+                }
             }
         }
     }

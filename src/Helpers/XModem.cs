@@ -119,6 +119,10 @@ namespace Ixmebex.Helpers
                         nResult = srcsz;
                     }
                 }
+                if (nResult != srcsz)
+                {
+                    RaisePacketSent(100.0 * nSent / Math.Max(srcsz, 1), nResult);
+                }
             }
             else
             {

@@ -264,7 +264,10 @@ namespace Ixmebex.NSH
                 m_NCUConnection.UnSubscribeForReception(this.ReceivedNCUReply);
                 m_NCUConnection.Close();
             }
-            m_NCUPortList.Clear();
+            using (m_NCUPortListLock.EnterWrite())
+            {
+                m_NCUPortList.Clear();
+            }
         }
         #endregion
 
@@ -332,6 +335,7 @@ namespace Ixmebex.NSH
             catch (Exception ex)
             {
                 WindowsEvent.Log(ex);
+                m_TimeDateUpdateTimer.Start();
             }
         }
 
@@ -383,6 +387,12 @@ namespace Ixmebex.NSH
 
             if (((m_IPAddress != IPAddress.None) && (m_ManagementPort != -1)))
             {
+                if (m_NCUConnection != null)
+                {
+                    m_NCUConnection.UnSubscribeForReception(this.ReceivedNCUReply);
+                    m_NCUConnection.UnSubscribeForIsConnected(this.ConnectedEvent);
+                    m_NCUConnection.Close();
+                }
                 m_NCUConnection = new NCUDataPort(false, m_TimeProvider);
                 m_NCUConnection.SubscribeForReception(this.ReceivedNCUReply);
                 m_NCUConnection.SubscribeForIsConnected(this.ConnectedEvent);
@@ -902,7 +912,7 @@ namespace Ixmebex.NSH
                         if (sVoltage != String.Empty)
                         {
                             dTestVolts = double.MinValue;
-                            if (Double.TryParse(sVoltage, out dTestVolts))
+                            if (Double.TryParse(sVoltage, NumberStyles.Float, CultureInfo.InvariantCulture, out dTestVolts))
                             {
                                 if (dTestVolts != dTcvrVoltage)
                                 {
@@ -915,7 +925,7 @@ namespace Ixmebex.NSH
                         if (sCurrent != String.Empty)
                         {
                             double dTestCurrent = double.MinValue;
-                            if (Double.TryParse(sCurrent, out dTestCurrent))
+                            if (Double.TryParse(sCurrent, NumberStyles.Float, CultureInfo.InvariantCulture, out dTestCurrent))
                             {
                                 if (dTestCurrent != dTcvrCurrent)
                                 {
@@ -1075,8 +1085,9 @@ namespace Ixmebex.NSH
                         m_bFPGAMode = FPGAUpdateStatus.CRC;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    WindowsEvent.Log(ex);
                 }
             }
             finally
@@ -1103,8 +1114,9 @@ namespace Ixmebex.NSH
                     }
                     int nErrors = m_XModem.XmodemTransmit(data.Bytes, data.Bytes.Length, 20);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    WindowsEvent.Log(ex);
                 }
             }
             finally
@@ -1842,7 +1854,12 @@ namespace Ixmebex.NSH
 
             // For instance, this could indicate that the NCU has been moved, in which case the publisher may wish to give the user the option to connect 
             // to the new NCU on the existing IP, or attempt to connect to an existing known NCU on the updated IP
-            if (IPAddress.TryParse(sIPAddress, out m_IPAddress) && (m_ManagementPort != -1))
+            IPAddress loadedIPAddress;
+            if (IPAddress.TryParse(sIPAddress, out loadedIPAddress))
+            {
+                m_IPAddress = loadedIPAddress;
+            }
+            if ((loadedIPAddress != null) && (m_ManagementPort != -1))
             {
                 Connect(m_IPAddress, m_ManagementPort);
             }
@@ -1953,6 +1970,7 @@ namespace Ixmebex.NSH
             bool bStatus = false;
 
             m_NavControllerConnectedEvent.SubscribeTo(handler, nMaxNotifyRateMs);
+            bStatus = true;
 
             return bStatus;
         }

@@ -44,6 +44,9 @@ namespace Ixmebex.Communication.Tests
             Assert.Equal(new InstrumentTime(100, 1), message[0].TimeStamp);
 
             Assert.Empty(formatters.UnByteStuffEx(Timestamped(0x10, 0x02, 0x41, 0x10, 0x55, 0x10, 0x03)));
+            Assert.Equal(new[] { 0, 1 }, formatters.UnByteStuffEx(Timestamped(0x10, 0x02, 0x10, 0x03, 0x10, 0x02, 0x41, 0x10, 0x03)).Select(m => m.Length));
+            stuffed = formatters.ByteStuffNoCrLf(new List<byte> { 0x11, 0x01 }, true);
+            Assert.Equal(new byte[] { 0x11, 0x01, 0x10 }, formatters.UnByteStuffEx(Timestamped(stuffed.ToArray())).Single().Select(b => b.Data));
             Assert.Equal("\x10\x02" + "ab\r\n" + "\x10\x03", formatters.ByteStuff("ab", false));
             Assert.Equal("*27", DataFormatters.GetNMEAChecksumString("$GPGGA,123519,4807.038,N"));
         }
@@ -62,6 +65,9 @@ namespace Ixmebex.Communication.Tests
 
             DataBuffer data = new DataBuffer("xyz", new InstrumentTime(5, 1), 0.5, 0);
             Assert.Equal(Encoding.ASCII.GetBytes("xyz"), data.GetDataAsList());
+            data.SetData(Encoding.ASCII.GetBytes("wxyz"));
+            Assert.Equal(Encoding.ASCII.GetBytes("wxyz"), data.GetDataAsList());
+            Assert.True(new DataBuffer(new DataBuffer(true)).Aborted);
         }
 
         [Fact]
@@ -182,6 +188,10 @@ namespace Ixmebex.Communication.Tests
             peer.GetStream().Write(Words(Word(3000000, 'd'), Word(3000000, 'd')));
             TestSetup.WaitFor(() => received.Text == "abcdd", 5000, "the repeated word");
             Assert.Equal(9UL, port.RawByteCount);
+            peer.GetStream().Write(Words(0xFFFFFFFF, 0xFFFFFFFF, 200, Word(4000000, 'e')));
+            TestSetup.WaitFor(() => received.Text.EndsWith("e"), 5000, "the byte after the rollover");
+            Assert.Equal("abcdde", received.Text);
+            Assert.Equal(2004000000L, received.Bytes.Last().TimeStamp.Ticks);
 
             port.Close();
             listener.Stop();

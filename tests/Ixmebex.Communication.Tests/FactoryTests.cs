@@ -25,7 +25,10 @@ namespace Ixmebex.Communication.Tests
             public NamedPortsController(params string[] ports) { m_Ports = ports.ToList(); }
             public List<string> GetAvailablePorts() { return m_Ports; }
             public List<string> GetAvailablePorts(string sPortType) { return m_Ports; }
-            public ICommunicationDevice GetPort(string sPort, ITimeProvider itp, bool bHighPriority) { return null; }
+            public ICommunicationDevice GetPort(string sPort, ITimeProvider itp, bool bHighPriority)
+            {
+                return new UDPPort(UDPTransferMode.Unicast, "127.0.0.1", 0, UDPTransferMode.Unicast, "0.0.0.0", 0, itp);
+            }
         }
 
         [Fact]
@@ -34,15 +37,25 @@ namespace Ixmebex.Communication.Tests
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             CommunicationFactory factory = new CommunicationFactory(new TestTimeProvider());
-            factory.AddController(ControllerType.LodestarController, new DeviceUID());
             LodestarPort lodestar = new LodestarPort(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, new TestTimeProvider());
             Assert.Equal(ConnectionStatus.Connected, lodestar.Connected);
+            factory.AddLodestarpassThroughCommunications(lodestar);
+            factory.RemoveLodestarPassthroughCommunications(lodestar);
+            factory.ClearLodestarPassthroughCommunications();
+            factory.AddController(ControllerType.LodestarController, new DeviceUID());
+            Assert.Empty(factory.GetAvailablePorts("Lodestar", true));
 
             factory.AddLodestarpassThroughCommunications(lodestar);
             Assert.Equal(new[] { "127.0.0.1" }, factory.GetAvailablePorts("Lodestar", true));
             Assert.Empty(factory.GetAvailablePorts("Lodestar", false));
             Assert.Same(lodestar, factory.GetDeviceAddRef("127.0.0.1"));
             Assert.True(factory.ReleaseDeviceDontClose("127.0.0.1"));
+
+            UDPPort other = new UDPPort(UDPTransferMode.Unicast, "127.0.0.1", 0, UDPTransferMode.Unicast, "0.0.0.0", 0, new TestTimeProvider());
+            factory.AddLodestarpassThroughCommunications(other);
+            factory.AddLodestarpassThroughCommunications(other);
+            Assert.Equal(new[] { "127.0.0.1", other.GetName() }, factory.GetAvailablePorts("Lodestar", true).OrderBy(p => p.Length));
+            factory.RemoveLodestarPassthroughCommunications(other);
 
             factory.RemoveLodestarPassthroughCommunications(lodestar);
             Assert.Empty(factory.GetAvailablePorts("Lodestar", true));
@@ -75,6 +88,11 @@ namespace Ixmebex.Communication.Tests
                 Assert.Equal(expected, factory.GetAvailablePorts(true));
                 Assert.Equal(new[] { "NSH\\3A" }, factory.GetAvailablePorts("Trigger", false));
                 Assert.Equal(new[] { "NSH\\3A", "HPT3000 (iWAND)", "COM2", "COM10" }, factory.GetAvailablePorts("Trigger", true));
+                ICommunicationDevice wand = factory.GetDeviceAddRef("HPT3000 (iWAND)");
+                Assert.Same(wand, factory.GetDeviceAddRef("HPT3000 (iWAND)"));
+                Assert.Equal(2, wand.ReferenceCount);
+                Assert.False(factory.ReleaseDevice("HPT3000 (iWAND)"));
+                Assert.True(factory.ReleaseDevice("HPT3000 (iWAND)"));
 
                 Assert.Equal(new[] { "Ethernet Resource Provider", "NSH 127.0.0.1", "Serial Resource Provider" },
                              factory.GetAvailableControllers().Where(c => !c.Contains("NamedPorts")).OrderBy(c => c));

@@ -71,6 +71,13 @@ namespace Ixmebex.Communication.Tests
             Assert.Equal(ConnectionStatus.Connected, port.Connected);
             Assert.True(factory.ReleaseDevice(sName));
             Assert.Equal(0, peer2.GetStream().Read(new byte[1], 0, 1));
+
+            port = factory.GetDeviceAddRef(sName);
+            TcpClient peer3 = listener.AcceptTcpClient();
+            peer3.ReceiveTimeout = 5000;
+            Assert.True(port.Transmit(Encoding.ASCII.GetBytes("never"), PCInstrumentTime.Now + TimeSpan.FromMilliseconds(300)));
+            ((IDisposable)port).Dispose();
+            Assert.Equal(0, peer3.GetStream().Read(new byte[5], 0, 5));
             listener.Stop();
         }
 
@@ -99,6 +106,7 @@ namespace Ixmebex.Communication.Tests
 
                 Received received = new Received();
                 port.SubscribeForReception(received.Handler);
+                port.SubscribeForReception((s, e) => throw new InvalidOperationException());
                 DiscoveredDeviceDetails discovered = null;
                 port.SubscribeForDiscovery((s, e) => discovered = (DiscoveredDeviceDetails)e);
                 IPEndPoint portAddress = new IPEndPoint(IPAddress.Loopback, nRxPort);

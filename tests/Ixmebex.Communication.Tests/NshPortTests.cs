@@ -80,6 +80,7 @@ namespace Ixmebex.Communication.Tests
                 Assert.Equal(ConnectionStatus.Connected, portA.Connected);
                 Assert.Same(portA, nsh.Factory.GetDeviceAddRef("NSH\\1A"));
                 Assert.Equal(2, portA.ReferenceCount);
+                Assert.True(new NCUPort(System.Net.IPAddress.Loopback, 0, 0, "NSH\\1A", 9600, "Trigger", nsh.Controller, nsh.TimeProvider, false, true).Close());
 
                 Assert.False(nsh.Factory.ReleaseDevice("NSH\\1A"));
                 Assert.Equal(ConnectionStatus.Connected, portA.Connected);
@@ -111,6 +112,12 @@ namespace Ixmebex.Communication.Tests
                 Assert.All(received.Bytes, b => Assert.Equal(1, b.TimeStamp.Originator));
 
                 Assert.True(esh.Factory.ReleaseDevice("ESH\\1A"));
+
+                ICommunicationDevice trigger = esh.Factory.GetDeviceAddRef("ESH Trigger");
+                trigger.Parity = System.IO.Ports.Parity.Even;
+                trigger.Stopbits = System.IO.Ports.StopBits.Two;
+                trigger.Reconnect();
+                Assert.True(esh.Factory.ReleaseDevice("ESH Trigger"));
             }
         }
     }

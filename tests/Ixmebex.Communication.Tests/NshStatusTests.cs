@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Ixmebex.Communication;
 using Xunit;
 
@@ -67,6 +68,8 @@ namespace Ixmebex.Communication.Tests
             {
                 Collector batched = new Collector();
                 nsh.Controller.SubscribeTo_NavControllerPropertyChanged(batched.Handler, 1000);
+                int nThrown = 0;
+                nsh.Controller.SubscribeTo_NavControllerPropertyChanged((s, e) => { Interlocked.Increment(ref nThrown); throw new InvalidOperationException(); }, 100);
                 for (int i = 0; i < 5; i++)
                 {
                     nsh.Controller.SetSyncOffset(i);
@@ -81,6 +84,7 @@ namespace Ixmebex.Communication.Tests
                 nsh.Controller.SetSyncOffset(9);
                 System.Threading.Thread.Sleep(1500);
                 Assert.Equal(nCalls, batched.Calls.Count);
+                Assert.True(nThrown >= 2);
             }
         }
     }

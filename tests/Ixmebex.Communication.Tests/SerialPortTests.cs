@@ -71,6 +71,7 @@ namespace Ixmebex.Communication.Tests
                     }
                     Assert.True(port.Close());
                     Assert.Equal(ConnectionStatus.NotConnected, port.Connected);
+                    Assert.False(port.Transmit(Encoding.ASCII.GetBytes("closed"), InstrumentTime.MinValue));
                 }
                 finally
                 {

@@ -70,7 +70,7 @@ namespace Ixmebex.Communication
         {
             if (iExternalCommsDevice != null)
             {
-                LodestarController ctrl = m_CommunicationControllers[m_LodestarCommsUID] as LodestarController;
+                LodestarController ctrl = GetCommunicatonsController(m_LodestarCommsUID) as LodestarController;
                 if (ctrl != null)
                     ctrl.AddLodestarComms(iExternalCommsDevice);
             }
@@ -80,7 +80,7 @@ namespace Ixmebex.Communication
         {
             if (iExternalCommsDevice != null)
             {
-                LodestarController ctrl = m_CommunicationControllers[m_LodestarCommsUID] as LodestarController;
+                LodestarController ctrl = GetCommunicatonsController(m_LodestarCommsUID) as LodestarController;
                 if (ctrl != null)
                     ctrl.RemoveLodestarComms(iExternalCommsDevice);
             }
@@ -88,7 +88,7 @@ namespace Ixmebex.Communication
 
         public void ClearLodestarPassthroughCommunications()
         {
-            LodestarController ctrl = m_CommunicationControllers[m_LodestarCommsUID] as LodestarController;
+            LodestarController ctrl = GetCommunicatonsController(m_LodestarCommsUID) as LodestarController;
             if (ctrl != null)
                 ctrl.ClearLodestarController();
         }
@@ -291,8 +291,9 @@ namespace Ixmebex.Communication
         public ICommunicationDevice GetDeviceAddRef(string sPort, bool bHighPriority = false)
         {
             ICommunicationDevice commsDevice = null;
+            string sDeviceName = sPort.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sPort;
 
-            if (!DeviceExists(sPort))
+            if (!DeviceExists(sDeviceName))
             {
                 ICommunicationsController ctrl = GetControllerFromPort(sPort);
                 try
@@ -321,7 +322,7 @@ namespace Ixmebex.Communication
             }
             else
             {
-                commsDevice = m_CommunicationDevices[sPort];
+                commsDevice = m_CommunicationDevices[sDeviceName];
             }
 
             //Reference Count Stuff
@@ -738,6 +739,7 @@ namespace Ixmebex.Communication
         public bool Load(XmlElement e)
         {
             bool bReturn = false;
+            bool bFailed = false;
 
             RemoveControllersOfType(typeof(NavControllerDeviceUID));
 
@@ -756,18 +758,20 @@ namespace Ixmebex.Communication
                             iNavigationController.SubscribeTo_NavControllerPropertyChanged(new BaseSuperDelegate(NavControllerPropertyUpdateHandler));
                             iNavigationController.SubscribeTo_NavControllerConnected(new BaseSuperDelegate(NavControllerConnectedHandler));
                             bReturn = iNavigationController.Load(node);
+                            bFailed |= !bReturn;
 
                             m_CommunicationControllers.Add((DeviceUID)iNavigationController.UID, iNavigationController);
                         }
                     }
                     catch (Exception ex)
                     {
+                        bFailed = true;
                         WindowsEvent.Log(ex, "Tried to load a CommsDevice that was not recognized in this version.");
                     }
                 }
             }
 
-            return bReturn;
+            return bReturn && !bFailed;
         }
 
         public void Update(XmlElement e)

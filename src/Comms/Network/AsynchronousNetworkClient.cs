@@ -88,6 +88,8 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     public void Dispose()
     {
         m_bServiceByteStream = false;
+        m_TXScheduler.Stop();
+        Close();
     }
 
     #endregion
@@ -111,6 +113,8 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
 
         if (m_ThreadFinished.WaitOne(_THREAD_TIMEOUT))
         {
+            m_ThreadFinished.Reset();
+            m_bServiceByteStream = true;
             SimpleThread.Start(new ThreadStart(ServiceReceiveQueue), true, "Service Rx Queue");
         }
         else
@@ -171,6 +175,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
             }
             catch (Exception e)
             {
+                WindowsEvent.Log(e);
             }
             finally
             {
@@ -247,7 +252,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
         }
         finally
         {
-            if (!bConnected)
+            if (!bConnected && ((StateObject)ar.AsyncState).WorkSocket == m_Socket)
             {
                 Close();
             }
@@ -350,10 +355,6 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
 
     private void ServiceReceiveQueue()
     {
-        m_ThreadFinished.Reset();
-
-        m_bServiceByteStream = true;
-
         while (m_bServiceByteStream)
         {
             try
@@ -462,7 +463,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
         }
         else // Transmit straight away
         {
-            Transmit(DataToWrite);
+            return Transmit(DataToWrite);
         }
         bTransmitted = true;
 

@@ -19,11 +19,15 @@ namespace Ixmebex.Communication
 
         public DataBuffer(DataBuffer copy)
         {
-            m_Data = new byte[copy.m_Data.Length];
-            Buffer.BlockCopy(copy.m_Data, 0, m_Data, 0, copy.m_Data.Length);
-            m_DataSize = m_Data.Length;
+            if (copy.m_Data != null)
+            {
+                m_Data = new byte[copy.m_Data.Length];
+                Buffer.BlockCopy(copy.m_Data, 0, m_Data, 0, copy.m_Data.Length);
+                m_DataSize = m_Data.Length;
+            }
             m_dCharTime = copy.m_dCharTime;
             m_dTimestamp = copy.m_dTimestamp;
+            m_bAborted = copy.m_bAborted;
         }
 
         public DataBuffer(byte[] Data, InstrumentTime dTimeStamp, double dCharTime, long RoutingUID)
@@ -41,7 +45,7 @@ namespace Ixmebex.Communication
             {
                 m_Data = new byte[sData.Length]; 
                 m_Data = encodType.GetBytes(sData);
-                m_DataSize = sData.Length;
+                m_DataSize = m_Data.Length;
                 m_dTimestamp = dTimeStamp;
                 m_dCharTime = dCharTime;
             }
@@ -50,6 +54,7 @@ namespace Ixmebex.Communication
         public void SetData(byte[] Data)
         {
             m_Data = Data;
+            m_DataSize = (Data != null) ? Data.Length : 0;
         }
 
         public byte[] GetDataAsArray()
@@ -95,8 +100,8 @@ namespace Ixmebex.Communication
             if (m_Data != null)
             {
                 str.AppendFormat("Time : {0:F3} Data : {1}", m_dTimestamp, encodType.GetString(m_Data));
-                str.Remove(13, 0);
-                str.Remove(10, 0);
+                str.Replace("\r", string.Empty);
+                str.Replace("\n", string.Empty);
             }
 
             return str.ToString();

@@ -63,6 +63,8 @@ namespace Ixmebex.Communication
                 for (short i = 2; i < newBytes.Count; i++)
                     checksum ^= newBytes[i];
                 newBytes.Add(checksum);
+                if (checksum == (byte)CHARCODES.DLE)
+                    newBytes.Add((byte)CHARCODES.DLE);
             }
             newBytes.Add((byte)CHARCODES.DLE);
             newBytes.Add((byte)CHARCODES.ETX);
@@ -148,7 +150,8 @@ namespace Ixmebex.Communication
                                 if (m_bFoundStart == true)
                                 {
                                     m_bFoundStart = false;
-                                    m_DataByteBuilder[0].TimeStamp = m_StartTime;
+                                    if (m_DataByteBuilder.Count > 0)
+                                        m_DataByteBuilder[0].TimeStamp = m_StartTime;
                                     arrFullMessages.Add(m_DataByteBuilder.ToArray());
                                     m_DataByteBuilder.Clear();
                                 }

@@ -452,7 +452,7 @@ namespace Ixmebex.Communication
             n32_BufferIndex += 4;
 
             // Device Name
-            this.m_szDeviceName = oAsciiEncoding.GetString(aby_ReceivedData, n32_BufferIndex + n32_offsetIndex, 32);
+            this.m_szDeviceName = oAsciiEncoding.GetString(aby_ReceivedData, n32_BufferIndex + n32_offsetIndex, 32).TrimEnd('\0');
             n32_BufferIndex += 32;
 
             // Subnet Mask

@@ -178,7 +178,7 @@ namespace Ixmebex.Communication
                     // Socket() family type must be InterNetwork - IPv4 protocol.
                     IPEndPoint localEndPoint = new IPEndPoint(eachLocalIPAddress, 0);
 
-                    UdpClient udpClient = new UdpClient(localEndPoint);
+                    using UdpClient udpClient = new UdpClient(localEndPoint);
                     Socket s = udpClient.Client;
                     s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
                     udpClient.Send(bData, bData.Length, m_epDestinationAddressInfo);
@@ -274,6 +274,7 @@ namespace Ixmebex.Communication
             }
             catch (Exception e)
             {
+                m_Connected = ConnectionStatus.NotConnected;
                 WindowsEvent.Log(e, "Failed to open UDP port");
             }
         }
@@ -401,12 +402,12 @@ namespace Ixmebex.Communication
         public bool Connect(IPAddress Address, int nPort)
         {
             Open();
-            return true;
+            return m_Connected == ConnectionStatus.Connected;
         }
         public bool Connect()
         {
             Open();
-            return true;
+            return m_Connected == ConnectionStatus.Connected;
         }
 
         private string m_sNSHPowerPort = string.Empty;
@@ -439,6 +440,7 @@ namespace Ixmebex.Communication
                 catch (Exception e)
                 {
                     WindowsEvent.Log(e.Message);
+                    throw;
                 }
             }
         }
@@ -456,6 +458,12 @@ namespace Ixmebex.Communication
                 {
                     return;
                 }
+                catch (SocketException e)
+                {
+                    WindowsEvent.Log(e.Message);
+                    m_UDPReceiveObj.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
+                    return;
+                }
 
                 List<DataByte> Data = new List<DataByte>();
                 int nPort = recv.Port;
@@ -466,22 +474,31 @@ namespace Ixmebex.Communication
                     Data.Add(dbTemp);
                 }
 
-                if (m_DataReceivedEvent != null)
+                ReceiveData dataReceivedEvent = m_DataReceivedEvent;
+                if (dataReceivedEvent != null)
                 {
                     DataPacket pt = new DataPacket(Data);
 
-                    m_DataReceivedEvent(this, new ReceivedDataEventArgs(pt));
+                    try
+                    {
+                        dataReceivedEvent(this, new ReceivedDataEventArgs(pt));
+                    }
+                    catch (Exception e)
+                    {
+                        WindowsEvent.Log(e.Message);
+                    }
                 }
 
                 m_UDPReceiveObj.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
 
-                if (m_DeviceDiscoveredEvent != null)
+                ReceiveDiscoveredData deviceDiscoveredEvent = m_DeviceDiscoveredEvent;
+                if (deviceDiscoveredEvent != null)
                 {
                     DiscoveredDeviceDetails discoveredDevice = new DiscoveredDeviceDetails();
                     discoveredDevice.DecodeFromBytes(bytesIn, 0);
                     if (discoveredDevice.IsMessageValid)
                     {
-                        m_DeviceDiscoveredEvent(this, discoveredDevice);
+                        deviceDiscoveredEvent(this, discoveredDevice);
                     }
                 }
             }
@@ -531,6 +548,7 @@ namespace Ixmebex.Communication
             if (m_UDPReceiveObj != null)
             {
                 m_DeviceDiscoveredEvent += RXDataHandler;
+                bAnswer = true;
             }
             return bAnswer;
         }
@@ -541,6 +559,7 @@ namespace Ixmebex.Communication
             if (m_UDPReceiveObj != null)
             {
                 m_DeviceDiscoveredEvent -= RXDataHandler;
+                bAnswer = true;
             }
             return bAnswer;
         }
@@ -553,6 +572,7 @@ namespace Ixmebex.Communication
             if (m_UDPReceiveObj != null)
             {
                 m_DataReceivedEvent += RXDataHandler;
+                bAnswer = true;
             }
             return bAnswer;
         }
@@ -563,6 +583,7 @@ namespace Ixmebex.Communication
             if (m_UDPReceiveObj != null)
             {
                 m_DataReceivedEvent -= RXDataHandler;
+                bAnswer = true;
             }
             return bAnswer;
         }

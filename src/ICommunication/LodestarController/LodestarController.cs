@@ -86,8 +86,8 @@ namespace Ixmebex.Communication
 
                 if (iIndex > 0)
                 {
-                    // Add at this position instead
-                    m_LodestarCommsList.Insert(iIndex, iLodestarComms);
+                    // Replace the entry at this position instead
+                    m_LodestarCommsList[iIndex] = iLodestarComms;
                 }
             }
         }

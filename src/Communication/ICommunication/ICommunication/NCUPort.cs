@@ -206,7 +206,10 @@ namespace Ixmebex.NSH
 
         public bool Close()
         {
-            UpdateSlotPowerDictionary(false);
+            if (m_sPortType != "Trigger" || !m_bIsESH)
+            {
+                UpdateSlotPowerDictionary(false);
+            }
 
             if (m_bIsESH)
             {
@@ -697,8 +700,11 @@ namespace Ixmebex.NSH
             {
                 m_Parity = value;
                 string s = string.Format("parity {0}\r\n", m_Parity);
-                m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(s.ToLower()));
-                System.Threading.Thread.Sleep(200);
+                if (m_NCUControlPort != null)
+                {
+                    m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(s.ToLower()));
+                    System.Threading.Thread.Sleep(200);
+                }
             }
         }
         public StopBits Stopbits
@@ -708,8 +714,11 @@ namespace Ixmebex.NSH
             {
                 m_StopBits = value;
                 string s = string.Format("stop {0}\r\n", (int)m_StopBits);
-                m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(s.ToLower()));
-                System.Threading.Thread.Sleep(200);
+                if (m_NCUControlPort != null)
+                {
+                    m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(s.ToLower()));
+                    System.Threading.Thread.Sleep(200);
+                }
             }
         }
         public ConnectionStatus Connected
@@ -856,7 +865,10 @@ namespace Ixmebex.NSH
             {
                 m_NCUDataPortUDP.Reconnect();
             }
-            m_NCUControlPort.Reconnect();
+            if (m_NCUControlPort != null)
+            {
+                m_NCUControlPort.Reconnect();
+            }
         }
 
         /// <summary>

@@ -81,9 +81,9 @@ namespace Ixmebex.NSH
                             {
                                 m_nPreviousDataWord = currentDataWord;
                                 
-                                if (CheckForSecondsRollover(currentDataWord) == true && m_bLastBytesWereSeconds == false)
+                                if (CheckForSecondsRollover(currentDataWord) == true)
                                 {
-                                    m_bLastBytesWereSeconds = true; // byte will be flagged as 0xffffffff, there will be 2 of these, and after them an actual time.  Only fix with first occurance.
+                                    m_bLastBytesWereSeconds = true; // byte will be flagged as 0xffffffff, there will be 2 of these, and after them an actual time.
                                 }
                                 else if (m_bLastBytesWereSeconds == true) // Last bytes have been a second, so set the current time equal to the seconds count, setting the upper bits to FFFFFFFF
                                 {
