@@ -90,8 +90,9 @@ namespace Ixmebex.Communication.Tests
                 Assert.Equal(new[] { "NSH\\3A", "HPT3000 (iWAND)", "COM2", "COM10" }, factory.GetAvailablePorts("Trigger", true));
                 ICommunicationDevice wand = factory.GetDeviceAddRef("HPT3000 (iWAND)");
                 Assert.Same(wand, factory.GetDeviceAddRef("HPT3000 (iWAND)"));
+                Assert.Same(wand, factory.GetDevice("HPT3000 (iWAND)"));
                 Assert.Equal(2, wand.ReferenceCount);
-                Assert.False(factory.ReleaseDevice("HPT3000 (iWAND)"));
+                Assert.False(factory.ReleaseDeviceDontClose("HPT3000 (iWAND)"));
                 Assert.True(factory.ReleaseDevice("HPT3000 (iWAND)"));
 
                 Assert.Equal(new[] { "Ethernet Resource Provider", "NSH 127.0.0.1", "Serial Resource Provider" },

@@ -275,7 +275,8 @@ namespace Ixmebex.Communication
         public ICommunicationDevice GetDevice(string sPort, bool bHighPriority = false)
         {
             ICommunicationDevice commsDevice = null;
-            if ((m_CommunicationDevices != null) && (!m_CommunicationDevices.TryGetValue(sPort, out commsDevice)))
+            string sDeviceName = sPort.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sPort;
+            if ((m_CommunicationDevices != null) && (!m_CommunicationDevices.TryGetValue(sDeviceName, out commsDevice)))
             {
                 commsDevice = GetDeviceAddRef(sPort, bHighPriority);
             }
@@ -379,6 +380,7 @@ namespace Ixmebex.Communication
         {
             bool bReleased = false;
             ICommunicationDevice commsDevice = null;
+            sCommsDeviceName = sCommsDeviceName.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sCommsDeviceName.Remove(sCommsDeviceName.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sCommsDeviceName;
             if (DeviceExists(sCommsDeviceName))
             {
                 commsDevice = m_CommunicationDevices[sCommsDeviceName];
