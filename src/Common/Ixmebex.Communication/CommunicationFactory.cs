@@ -275,7 +275,7 @@ namespace Ixmebex.Communication
         public ICommunicationDevice GetDevice(string sPort, bool bHighPriority = false)
         {
             ICommunicationDevice commsDevice = null;
-            string sDeviceName = sPort.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sPort;
+            string sDeviceName = WithoutWandDescriptor(sPort);
             if ((m_CommunicationDevices != null) && (!m_CommunicationDevices.TryGetValue(sDeviceName, out commsDevice)))
             {
                 commsDevice = GetDeviceAddRef(sPort, bHighPriority);
@@ -292,7 +292,7 @@ namespace Ixmebex.Communication
         public ICommunicationDevice GetDeviceAddRef(string sPort, bool bHighPriority = false)
         {
             ICommunicationDevice commsDevice = null;
-            string sDeviceName = sPort.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sPort;
+            string sDeviceName = WithoutWandDescriptor(sPort);
 
             if (!DeviceExists(sDeviceName))
             {
@@ -380,7 +380,7 @@ namespace Ixmebex.Communication
         {
             bool bReleased = false;
             ICommunicationDevice commsDevice = null;
-            sCommsDeviceName = sCommsDeviceName.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sCommsDeviceName.Remove(sCommsDeviceName.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sCommsDeviceName;
+            sCommsDeviceName = WithoutWandDescriptor(sCommsDeviceName);
             if (DeviceExists(sCommsDeviceName))
             {
                 commsDevice = m_CommunicationDevices[sCommsDeviceName];
@@ -541,6 +541,14 @@ namespace Ixmebex.Communication
                 WindowsEvent.Log(ex);
             }
             return bRemove;
+        }
+
+        /// <summary>
+        /// The name a device is stored under: the port name without the iWAND descriptor at its end
+        /// </summary>
+        private static string WithoutWandDescriptor(string sPort)
+        {
+            return sPort.Contains(DeviceDescriptors.s__iWANDDescriptor) ? sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length) : sPort;
         }
 
         private bool DeviceExists(string sDeviceName)
