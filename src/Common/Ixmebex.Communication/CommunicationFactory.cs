@@ -497,7 +497,7 @@ namespace Ixmebex.Communication
 
                 if (!m_CommunicationControllers.Keys.Contains(portUID))
                 {
-                    m_CommunicationControllers.Add((DeviceUID)iNavigationController.UID, iNavigationController);
+                    m_CommunicationControllers.Add(iNavigationController.UID, iNavigationController);
                     iNavigationController.SubscribeTo_DeviceAlarms(new BaseSuperDelegate(NavControllerAlarmUpdateHandler));
                     iNavigationController.SubscribeTo_DeviceEvents(new BaseSuperDelegate(NavControllerEventUpdateHandler));
                     iNavigationController.SubscribeTo_NavControllerPropertyChanged(new BaseSuperDelegate(NavControllerPropertyUpdateHandler));
@@ -770,7 +770,7 @@ namespace Ixmebex.Communication
                             bReturn = iNavigationController.Load(node);
                             bFailed |= !bReturn;
 
-                            m_CommunicationControllers.Add((DeviceUID)iNavigationController.UID, iNavigationController);
+                            m_CommunicationControllers.Add(iNavigationController.UID, iNavigationController);
                         }
                     }
                     catch (Exception ex)
@@ -810,7 +810,7 @@ namespace Ixmebex.Communication
                             iNavigationController.SubscribeTo_NavControllerConnected(new BaseSuperDelegate(NavControllerConnectedHandler));
                             iNavigationController.Load(node);
 
-                            m_CommunicationControllers.Add((DeviceUID)iNavigationController.UID, iNavigationController);
+                            m_CommunicationControllers.Add(iNavigationController.UID, iNavigationController);
                         }
                     }
                 }

@@ -263,7 +263,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     {
         List<DataByte> DataBytes = new List<DataByte>();
 
-        InstrumentTime t = (InstrumentTime)PCInstrumentTime.Now;
+        InstrumentTime t = PCInstrumentTime.Now;
         foreach (byte b in bBytes)
         {
             DataBytes.Add(new DataByte(b, t));

@@ -84,7 +84,7 @@ namespace Ixmebex.NSH
 
         public long TimestampOriginatorUID
         {
-            get { return ((BaseUID)m_NavigationController.UID).Value; }
+            get { return m_NavigationController.UID.Value; }
         }
 
         public Communication.ITimeSync TimeSync
@@ -521,37 +521,36 @@ namespace Ixmebex.NSH
                 if (TimeofTransmission == InstrumentTime.MinValue)
                 {
                     uintArray = new uint[BytesToTransmit.Length];
-                    ui = (uint)0x80000000;
-                    ui = (uint)((uint)ui | (uint)BytesToTransmit[0]);
+                    ui = 0x80000000;
+                    ui = ui | BytesToTransmit[0];
                     uintArray[index++] = ui;
                 }
                 else
                 {
-                    InstrumentTime inst = TimeofTransmission;
                     uintArray = new uint[BytesToTransmit.Length + 2];
                     uintArray[index++] = 0xFFFFFFFF;
 
-                    long ticks = inst.Ticks;
+                    long ticks = TimeofTransmission.Ticks;
                     uintArray[index++] = (uint)(ticks / 10000000);
                     ui = (uint)((ticks - ((long)uintArray[1] * 10000000)) * 1000000 / 10000);
 
-                    ui = (uint)(ui & 0x7FFFFF00);
-                    uintArray[index++] = (uint)((uint)ui | (uint)BytesToTransmit[0]);
+                    ui = ui & 0x7FFFFF00;
+                    uintArray[index++] = ui | BytesToTransmit[0];
 
                 }
 
                 TransmitArray = new byte[uintArray.Length * 4];
                 for (int i = 1; i != BytesToTransmit.Length; i++)
                 {
-                    ui = (uint)0x80000000;
-                    ui = (uint)((uint)ui | (uint)BytesToTransmit[i]);
-                    uintArray[index++] = (uint)(ui);
+                    ui = 0x80000000;
+                    ui = ui | BytesToTransmit[i];
+                    uintArray[index++] = ui;
                 }
 
                 int j = -1;
                 foreach (uint ui1 in uintArray)
                 {
-                    byte[] bytes = BitConverter.GetBytes((uint)ui1);
+                    byte[] bytes = BitConverter.GetBytes(ui1);
                     TransmitArray[++j] = bytes[3];
                     TransmitArray[++j] = bytes[2];
                     TransmitArray[++j] = bytes[1];
