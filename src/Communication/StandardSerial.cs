@@ -491,7 +491,7 @@ namespace Ixmebex.Communication
                 if (dataReceived != null)
                 {
                     double numberOfBits = 1 + Databits + (Parity == Parity.None ? 0 : 1) + GetStopBitCount();
-                    long numberOfTicksPerByte = (long)(numberOfBits * 1e7 / BaudRate);
+                    long numberOfTicksPerByte = (long)(numberOfBits * TimeSpan.TicksPerSecond / BaudRate);
                     TimeSpan eachByteTimeSpan = new TimeSpan(numberOfTicksPerByte);
                     long totalPacketLengthInTicks = numberOfTicksPerByte * dataReceived.Length;
                     TimeSpan totalPacketTimeSpan = new TimeSpan(totalPacketLengthInTicks);

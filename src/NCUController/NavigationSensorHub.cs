@@ -627,8 +627,8 @@ namespace Ixmebex.NSH
             {
                 double dNSHTime = Double.Parse(nshTimeMatch.Groups["NSHTime"].ToString(), CultureInfo.InvariantCulture);
                 double dPTPTime = Double.Parse(nshTimeMatch.Groups["UTCTime"].ToString(), CultureInfo.InvariantCulture);
-                InstrumentTime oNSHTime = new InstrumentTime((Int64)(dNSHTime * 10000000), UID.Value);
-                CommonTime oPTPTime = new CommonTime((Int64)(dPTPTime * 10000000) + m_PTPTimeZero);
+                InstrumentTime oNSHTime = new InstrumentTime((Int64)(dNSHTime * TimeSpan.TicksPerSecond), UID.Value);
+                CommonTime oPTPTime = new CommonTime((Int64)(dPTPTime * TimeSpan.TicksPerSecond) + m_PTPTimeZero);
                 m_TimeProvider.NewTimeOffsetHandler(UID.Value, oNSHTime, oPTPTime);
             }
 

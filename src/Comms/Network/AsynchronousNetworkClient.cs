@@ -330,7 +330,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
                         m_ByteStream.Add(bytes);
 
                         // Get the rest of the data.
-                        handler.BeginReceive(state.DataBuffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
+                        handler.BeginReceive(state.DataBuffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
                     }
                     else
                     {
@@ -450,7 +450,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     public bool Transmit(byte[] DataToWrite, InstrumentTime TransmissionTime)
     {
         bool bTransmitted = false;
-        if (TransmissionTime != InstrumentTime.MinValue && TransmissionTime.Originator == 1)  // Schedule
+        if (TransmissionTime != InstrumentTime.MinValue && TransmissionTime.Originator == TimestampOriginatorUID)  // Schedule
         {
             if (!m_TXScheduler.IsRunning)
             {
@@ -492,7 +492,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
             {
                 if (m_Socket.Connected)
                 {
-                    m_Socket.BeginSend(byteData, 0, byteData.Length, 0, new AsyncCallback(SendCallback), m_Socket);
+                    m_Socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), m_Socket);
                     bTXStarted = true;
                 }
                 else

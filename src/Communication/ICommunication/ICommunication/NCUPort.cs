@@ -230,7 +230,7 @@ namespace Ixmebex.NSH
             {
                 if (CanTurnPortPowerOff())
                 {
-                    m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(string.Format("power {0}P\r\n", 0)));
+                    m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(string.Format("power {0}P\r\n", (int)Voltages.Zero)));
                     System.Threading.Thread.Sleep(500);
                     Flash();
                 }
@@ -406,7 +406,7 @@ namespace Ixmebex.NSH
                         {
                             if (eVoltage != Voltages.Zero || ((eVoltage == Voltages.Zero) && m_bPermanentpowerOverride == false))
                             {
-                                m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(string.Format("power {0}P\r\n", 0)));
+                                m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(string.Format("power {0}P\r\n", (int)Voltages.Zero)));
                                 System.Threading.Thread.Sleep(m_nVoltageDropOffDelay);
                                 bOk = m_NCUControlPort.Transmit(Encoding.ASCII.GetBytes(string.Format("power {0}\r\n", (int)eVoltage)));
                             }
@@ -531,8 +531,8 @@ namespace Ixmebex.NSH
                     uintArray[index++] = 0xFFFFFFFF;
 
                     long ticks = TimeofTransmission.Ticks;
-                    uintArray[index++] = (uint)(ticks / 10000000);
-                    ui = (uint)((ticks - ((long)uintArray[1] * 10000000)) * 1000000 / 10000);
+                    uintArray[index++] = (uint)(ticks / TimeSpan.TicksPerSecond);
+                    ui = (uint)((ticks - ((long)uintArray[1] * TimeSpan.TicksPerSecond)) * 1000000 / 10000);
 
                     ui = ui & 0x7FFFFF00;
                     uintArray[index++] = ui | BytesToTransmit[0];

@@ -107,7 +107,7 @@ namespace Ixmebex.NSH
                                             deviceUid = m_nshDeviceUID.Value;
                                         }
 
-                                        currTime = new InstrumentTime((m_nCurrentSecond * 10000000L) + currentNCUMicroseconds / 100, deviceUid);
+                                        currTime = new InstrumentTime((m_nCurrentSecond * TimeSpan.TicksPerSecond) + currentNCUMicroseconds / 100, deviceUid);
 
                                         if (currTime < m_previousByteTimestanp)  // If the byte is timestamped before the previous byte, must have rolled over that second
                                         {
