@@ -206,9 +206,7 @@ namespace Ixmebex.NSH
                 itp.RegisterTimeOriginator(InstanceUID.Value, RequestTimeOffsetDelegate);
             }
 
-            System.Timers.ElapsedEventHandler h;
-            h = new System.Timers.ElapsedEventHandler(FPGATimerDelegate);
-            m_FPGAUpdateTimer.Elapsed += h;										//add event handler
+            m_FPGAUpdateTimer.Elapsed += new System.Timers.ElapsedEventHandler(FPGATimerDelegate);	//add event handler
             m_FPGAUpdateTimer.Interval = 1000;									//call every second
         }
 
@@ -696,8 +694,7 @@ namespace Ixmebex.NSH
 
             if (Regex.IsMatch(sReply, m_sSerialPortsRegex))
             {
-                List<NCUPortDescriptor> newPortList = new List<NCUPortDescriptor>();
-                newPortList = ParseSerialPortList(sReply, m_sSerialPortsRegex, m_bIsRanger2MiniWithESH);
+                List<NCUPortDescriptor> newPortList = ParseSerialPortList(sReply, m_sSerialPortsRegex, m_bIsRanger2MiniWithESH);
                 newPortList.AddRange(ParseTriggerPortList(sReply, m_sTriggerPortsRegex));
 
                 if (newPortList.Count != 0) //only update the list if something has been found
@@ -818,8 +815,6 @@ namespace Ixmebex.NSH
                     {
                         m_TempPSUStatus = PSUStatus.Failed;
                         eFieldsChanged = eFieldsChanged | NavControllerPropertyField.Temperature;
-                        List<string> sParamList = new List<string>();
-                        sParamList.Add(Name);
                         PublishEvent(DeviceEvents.eNSHOverheated, true);
                     }
                 }
@@ -1103,7 +1098,7 @@ namespace Ixmebex.NSH
 
         private void XModemTransmitThread(object o)
         {
-            XModemTransmitData data = o as XModemTransmitData; ;
+            XModemTransmitData data = o as XModemTransmitData;
             try
             {
                 try
@@ -1112,7 +1107,7 @@ namespace Ixmebex.NSH
                     {
                         m_XModem.PacketSent += data.EvHandler;
                     }
-                    int nErrors = m_XModem.XmodemTransmit(data.Bytes, data.Bytes.Length, 20);
+                    m_XModem.XmodemTransmit(data.Bytes, data.Bytes.Length, 20);
                 }
                 catch (Exception ex)
                 {

@@ -486,7 +486,7 @@ public class AsynchronousNetworkClient : MarshalByRefObject, ICommunicationDevic
     { 
         bool bData = true;
         bool bTXStarted = false;
-        if (m_Socket != null && m_Socket != null)
+        if (m_Socket != null)
         {
             try
             {

@@ -43,7 +43,6 @@ namespace Ixmebex.Communication
             System.Text.Encoding encodType = System.Text.Encoding.Default;
             if (sData != null)
             {
-                m_Data = new byte[sData.Length]; 
                 m_Data = encodType.GetBytes(sData);
                 m_DataSize = m_Data.Length;
                 m_dTimestamp = dTimeStamp;
