@@ -40,7 +40,7 @@ namespace Ixmebex.NSH
         private ITimeProvider m_TimeProvider;
         private XModem m_XModem;
         private bool m_bXModemMode;
-        private FPGAUpdateStatus m_bFPGAMode;
+        private FPGAUpdateStatus m_eFPGAMode;
 
         private bool m_bConfigDataItem;
 
@@ -279,20 +279,20 @@ namespace Ixmebex.NSH
                 if (m_nFPGATimerTicksElapsed > 180)
                 {
                     m_FPGAUpdateTimer.Stop();
-                    m_bFPGAMode = FPGAUpdateStatus.Idle;
-                    FPGAUpdateStatusEventArgs fs = new FPGAUpdateStatusEventArgs(m_bFPGAMode, 100.0, 1000, null);
+                    m_eFPGAMode = FPGAUpdateStatus.Idle;
+                    FPGAUpdateStatusEventArgs fs = new FPGAUpdateStatusEventArgs(m_eFPGAMode, 100.0, 1000, null);
                     m_FPGAStatusEventHander(this, fs);
                 }
                 else
                 {
                     FPGAUpdateStatusEventArgs fs;
-                    if (m_bFPGAMode == FPGAUpdateStatus.Idle)
+                    if (m_eFPGAMode == FPGAUpdateStatus.Idle)
                     {
-                        fs = new FPGAUpdateStatusEventArgs(m_bFPGAMode, 100.0, 0, null);
+                        fs = new FPGAUpdateStatusEventArgs(m_eFPGAMode, 100.0, 0, null);
                     }
                     else
                     {
-                        fs = new FPGAUpdateStatusEventArgs(m_bFPGAMode, (100.0 * m_nFPGATimerTicksElapsed) / 180.0, 0, null);
+                        fs = new FPGAUpdateStatusEventArgs(m_eFPGAMode, (100.0 * m_nFPGATimerTicksElapsed) / 180.0, 0, null);
                     }
                     m_FPGAStatusEventHander(this, fs);
                 }
@@ -306,7 +306,7 @@ namespace Ixmebex.NSH
 
         private bool CanSendCommands
         {
-            get { return (!m_bXModemMode && m_bFPGAMode == FPGAUpdateStatus.Idle); }
+            get { return (!m_bXModemMode && m_eFPGAMode == FPGAUpdateStatus.Idle); }
         }
 
         private void DateTimeUpdate(object o, EventArgs e)
@@ -516,27 +516,27 @@ namespace Ixmebex.NSH
                     {
                         m_XModem.ReceiveBytes(dp.GetBytes());
                     }
-                    else if (m_bFPGAMode != FPGAUpdateStatus.Idle)
+                    else if (m_eFPGAMode != FPGAUpdateStatus.Idle)
                     {
                         string sReply = System.Text.Encoding.Default.GetString(dp.GetBytes());
                         if (sReply.Contains("CRC Checking"))
                         {
-                            m_bFPGAMode = FPGAUpdateStatus.CRC;
+                            m_eFPGAMode = FPGAUpdateStatus.CRC;
                             m_nFPGATimerTicksElapsed = 5; //after 5 seconds we know it's in the programming phase
                             m_FPGAUpdateTimer.Start();	//start the timer to monitor remaining time
                         }
                         else if (sReply.Contains("Erase"))
-                            m_bFPGAMode = FPGAUpdateStatus.Erase;
+                            m_eFPGAMode = FPGAUpdateStatus.Erase;
                         else if (sReply.Contains("Programming UROW"))
-                            m_bFPGAMode = FPGAUpdateStatus.Program;
+                            m_eFPGAMode = FPGAUpdateStatus.Program;
                         else if (sReply.Contains("Verifying Array"))
-                            m_bFPGAMode = FPGAUpdateStatus.Verify;
+                            m_eFPGAMode = FPGAUpdateStatus.Verify;
                         else if (sReply.Contains("Completed Successfully"))
                         {
-                            m_bFPGAMode = FPGAUpdateStatus.Idle;
+                            m_eFPGAMode = FPGAUpdateStatus.Idle;
                             m_FPGAUpdateTimer.Stop();
                         }
-                        FPGAUpdateStatusEventArgs fs = new FPGAUpdateStatusEventArgs(m_bFPGAMode, -1.0, 0, null);
+                        FPGAUpdateStatusEventArgs fs = new FPGAUpdateStatusEventArgs(m_eFPGAMode, -1.0, 0, null);
                         m_FPGAStatusEventHander(this, fs);
                     }
                     else
@@ -1077,7 +1077,7 @@ namespace Ixmebex.NSH
                     int nErrors = m_XModem.XmodemTransmit(data.Bytes, data.Bytes.Length, 20);
                     if (nErrors > 0)
                     {
-                        m_bFPGAMode = FPGAUpdateStatus.CRC;
+                        m_eFPGAMode = FPGAUpdateStatus.CRC;
                     }
                 }
                 catch (Exception ex)

@@ -487,16 +487,16 @@ namespace Ixmebex.Communication
         /// <returns></returns>
         public int CompareTo(object obj)
         {
-            DiscoveredDeviceDetails m_oDeviceDetails;
+            DiscoveredDeviceDetails oDeviceDetails;
 
-            m_oDeviceDetails = (DiscoveredDeviceDetails)obj;
+            oDeviceDetails = (DiscoveredDeviceDetails)obj;
 
-            if (UniqueID < m_oDeviceDetails.UniqueID)
+            if (UniqueID < oDeviceDetails.UniqueID)
             {
                 return 1;
             }
 
-            if (UniqueID > m_oDeviceDetails.UniqueID)
+            if (UniqueID > oDeviceDetails.UniqueID)
             {
                 return -1;
             }

@@ -117,14 +117,14 @@ namespace Ixmebex.Communication
         /// <returns></returns>
         public List<string> GetAvailablePorts()
         {
-            List<string> m_PortList = new List<string>();
+            List<string> PortList = new List<string>();
 
             foreach (ICommunicationDevice port in m_LodestarCommsList)
             {
-                m_PortList.Add(port.GetName());
+                PortList.Add(port.GetName());
             }
 
-            return m_PortList;
+            return PortList;
         }
 
 
