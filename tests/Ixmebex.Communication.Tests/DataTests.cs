@@ -15,7 +15,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Jobs 15 - 19: message framing, port name order, protocol names, UDP settings and wake-on-LAN strings,
+    /// Message framing, port name order, protocol names, UDP settings and wake-on-LAN strings,
     /// discovery messages; and the NSH data decoding the NSH ports rest on
     /// </summary>
     public class DataTests

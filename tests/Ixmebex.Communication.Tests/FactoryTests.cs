@@ -15,7 +15,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 11: Lodestar pass-through; job 12: port and controller management; job 13: persistence
+    /// Lodestar pass-through; port and controller management; persistence
     /// </summary>
     public class FactoryTests
     {

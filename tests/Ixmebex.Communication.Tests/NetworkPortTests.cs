@@ -12,7 +12,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 8: TCP port; job 9: UDP port; job 14: ambiguous network alarm
+    /// TCP port; UDP port; ambiguous network alarm
     /// </summary>
     public class NetworkPortTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 2: NSH alarms and events, through the factory's subscriptions
+    /// NSH alarms and events, through the factory's subscriptions
     /// </summary>
     public class NshAlarmTests
     {

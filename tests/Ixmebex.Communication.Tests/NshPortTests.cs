@@ -9,7 +9,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 6: NSH serial port; job 7: ESH
+    /// NSH serial port; ESH
     /// </summary>
     public class NshPortTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 3: NSH settings; job 4: NSH time offsets
+    /// NSH settings; NSH time offsets
     /// </summary>
     public class NshSettingsTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 1: NSH status
+    /// NSH status
     /// </summary>
     public class NshStatusTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 5: NSH firmware and FPGA update by XModem
+    /// NSH firmware and FPGA update by XModem
     /// </summary>
     public class NshUpdateTests
     {

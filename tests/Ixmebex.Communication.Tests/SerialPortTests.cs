@@ -12,7 +12,7 @@ using Xunit;
 namespace Ixmebex.Communication.Tests
 {
     /// <summary>
-    /// Job 10: PC serial port, on a pseudo-terminal pair made by socat
+    /// PC serial port, on a pseudo-terminal pair made by socat
     /// </summary>
     public class SerialPortTests
     {
