@@ -301,18 +301,12 @@ namespace Ixmebex.Communication
                 {
                     if (ctrl != null)
                     {
-                        if (sPort.Contains(DeviceDescriptors.s__iWANDDescriptor))
-                        {
-                            sPort = sPort.Remove(sPort.Length - DeviceDescriptors.s__iWANDDescriptor.Length,
-                                                 DeviceDescriptors.s__iWANDDescriptor.Length);
-                        }
-
-                        commsDevice = ctrl.GetPort(sPort, m_TimeProvider, bHighPriority);
+                        commsDevice = ctrl.GetPort(sDeviceName, m_TimeProvider, bHighPriority);
 
                         if (commsDevice != null)
                         {
-                            if (!m_CommunicationDevices.ContainsKey(sPort))
-                                m_CommunicationDevices.Add(sPort, commsDevice);
+                            if (!m_CommunicationDevices.ContainsKey(sDeviceName))
+                                m_CommunicationDevices.Add(sDeviceName, commsDevice);
                         }
                     }
                 }
@@ -344,11 +338,7 @@ namespace Ixmebex.Communication
         {
             bool bReleased = false;
             ICommunicationDevice commsDevice = null;
-            if (sCommsDeviceName.Contains(DeviceDescriptors.s__iWANDDescriptor))
-            {
-                sCommsDeviceName = sCommsDeviceName.Remove(sCommsDeviceName.Length - DeviceDescriptors.s__iWANDDescriptor.Length,
-                                                             DeviceDescriptors.s__iWANDDescriptor.Length);
-            }
+            sCommsDeviceName = WithoutWandDescriptor(sCommsDeviceName);
 
             if (DeviceExists(sCommsDeviceName))
             {
